@@ -126,6 +126,9 @@ public abstract class SwarmKitMod : MelonMod
 	protected virtual void OnGamePaused() { }
 	protected virtual void OnGameResumed() { }
 
+	/// <summary>Writes a line to the mod's own MelonLoader log.</summary>
+	protected void Say(string message) => LoggerInstance.Msg(message);
+
 	/// <summary>
 	/// Registers an <see cref="IDisposable"/> subscription and
 	/// ties its lifetime to the mod so it is released upon shutdown.
