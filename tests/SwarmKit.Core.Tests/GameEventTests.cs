@@ -38,11 +38,13 @@ public class GameEventTests : HostTest
 
 		first.Spawn();
 		Assert.Same(first, Game.LocalPlayer);
+		Assert.True(SwarmKitRuntime.HookStatus["Player.OnKilledByEnemy"]);
 		first.Kill(enemyId: 1);
 		second.Spawn();
-		second.Kill(enemyId: 1);
+		first.Spawn();
+		first.Kill(enemyId: 1);
 
-		Assert.Equal(["init", "ready", "spawned First", "died First", "spawned Second", "died Second"], mod.Calls);
+		Assert.Equal(["init", "ready", "spawned First", "died First", "spawned Second", "spawned First", "died First"], mod.Calls);
 	}
 
 	[Fact]
