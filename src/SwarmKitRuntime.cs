@@ -203,7 +203,7 @@ public static class SwarmKitRuntime
 
 		// If nothing from the binding process is bound, don't signal readiness —
 		// wait for the next probe instead.
-		if (NativeEventBridge.Status.Count == 0)
+		if (!NativeEventBridge.Status.ContainsValue(true))
 		{
 			return;
 		}

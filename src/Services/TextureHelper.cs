@@ -66,6 +66,7 @@ public static class TextureHelper
         if (!ImageConversion.LoadImage(texture, bytes))
         {
             SwarmKitLog.Warn("Cannot decode PNG '" + resource + "'.");
+            texture.SafeDestroy();
             return null;
         }
 
