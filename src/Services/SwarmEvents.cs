@@ -139,9 +139,9 @@ public static class SwarmEvents
     internal static void RaiseRunStarted() => Raise(RunStarted, nameof(RunStarted));
     internal static void RaiseRunEnded() => Raise(RunEnded, nameof(RunEnded));
 
-    internal static void RaiseWaveStarted(WaveContext a) => Raise(WaveStarted, a, nameof(WaveStarted));
-    internal static void RaiseWaveEnded(WaveContext a) => Raise(WaveEnded, a, nameof(WaveEnded));
-    internal static void RaiseEndlessCycle(int c) => Raise(EndlessCycleStarted, c, nameof(EndlessCycleStarted));
+    internal static void RaiseWaveStarted(WaveContext wave) => Raise(WaveStarted, wave, nameof(WaveStarted));
+    internal static void RaiseWaveEnded(WaveContext wave) => Raise(WaveEnded, wave, nameof(WaveEnded));
+    internal static void RaiseEndlessCycle(int cycle) => Raise(EndlessCycleStarted, cycle, nameof(EndlessCycleStarted));
 
     internal static void RaiseGamePaused() => Raise(GamePaused, nameof(GamePaused));
     internal static void RaiseGameResumed() => Raise(GameResumed, nameof(GameResumed));
